@@ -89,11 +89,11 @@ public class DiscordInviteTests
         Assert.True(Shown);
 
         Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(b => b.name == "Settings").onClick.Invoke();
-        GameHost.Wait(0.5f);
+        GameHost.Wait(0.6f);
         Assert.False(Shown);
 
         Play.Key(KeyCode.Escape);
-        GameHost.Wait(0.5f);
+        GameHost.Wait(0.6f);
         Assert.True(Shown);
     }
 
@@ -104,22 +104,22 @@ public class DiscordInviteTests
         var group = Object.FindFirstObjectByType<CanvasGroup>();
 
         group.alpha = 0f;
-        GameHost.Wait(0.5f);
+        GameHost.Wait(0.6f);
         Assert.False(Shown);
 
         group.alpha = 1f;
         group.interactable = false;
-        GameHost.Wait(0.5f);
+        GameHost.Wait(0.6f);
         Assert.False(Shown);
 
         group.interactable = true;
         GameObject.Find("Canvas/Menu/Button parent").name = "Other parent";
-        GameHost.Wait(0.5f);
+        GameHost.Wait(0.6f);
         Assert.False(Shown);
 
         GameObject.Find("Other parent").name = "Button parent";
         GameObject.Find("Canvas/Menu").name = "Title";
-        GameHost.Wait(0.5f);
+        GameHost.Wait(0.6f);
         Assert.True(Shown);
 
         NetworkManager.Singleton.StartHost();

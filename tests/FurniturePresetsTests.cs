@@ -12,30 +12,29 @@ using Xunit;
 
 public class FurniturePresetsTests
 {
-    private static string PresetFile(string name) => Path.Combine(Paths(), name + ".txt");
-    private static string Paths() => Path.Combine(BepInEx.Paths.PluginPath, "FurniturePresets");
+    private static string PresetFolder => Path.Combine(BepInEx.Paths.PluginPath, "FurniturePresets");
+    private static string PresetFile(string name) => Path.Combine(PresetFolder, name + ".txt");
 
     /// <summary>
-    /// Starts the game, presses Host and returns this machine's spawned player.
+    /// Starts the game, puts the preset file Test in place if one is given, presses Host and
+    /// returns this machine's spawned player.
     /// </summary>
-    private static PlayerNetworking Host()
+    private static PlayerNetworking Host(string preset = null)
     {
         Play.Start();
+        if (preset != null)
+        {
+            Directory.CreateDirectory(PresetFolder);
+            File.WriteAllText(PresetFile("Test"), preset);
+        }
         Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(b => b.name == "Host").onClick.Invoke();
         GameHost.Frame();
         return Object.FindFirstObjectByType<PlayerNetworking>();
     }
 
-    /// <summary>
-    /// Puts a preset file in place and opens the menu so that it is listed.
-    /// </summary>
-    private static void HostWithPreset(string text)
+    private static void HostWithPreset(string preset)
     {
-        Host();
-        Directory.CreateDirectory(Paths());
-        File.WriteAllText(PresetFile("Test"), text);
-        Play.Start(true);
-        Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(b => b.name == "Host").onClick.Invoke();
+        Host(preset);
         Play.Key(KeyCode.K);
     }
 
@@ -151,7 +150,7 @@ public class FurniturePresetsTests
         Play.Click("SAVE");
 
         Assert.NotNull(Play.Drawn("No presets found."));
-        Assert.False(Directory.Exists(Paths()) && Directory.GetFiles(Paths()).Any());
+        Assert.Empty(Directory.GetFiles(PresetFolder));
     }
 
     [Fact]

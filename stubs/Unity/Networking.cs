@@ -19,7 +19,9 @@ namespace UnityEngine.Networking
         public string url { get; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public DownloadHandler downloadHandler { get; } = new DownloadHandlerTexture();
+        private readonly DownloadHandlerTexture textureHandler = new DownloadHandlerTexture();
+
+        public DownloadHandler downloadHandler => textureHandler;
 
         internal UnityWebRequest(string url) => this.url = url;
 
@@ -28,9 +30,9 @@ namespace UnityEngine.Networking
             try
             {
                 Uri uri = new Uri(url);
-                downloadHandler.data = uri.IsFile ? File.ReadAllBytes(uri.LocalPath) : http.GetByteArrayAsync(uri).GetAwaiter().GetResult();
-                ((DownloadHandlerTexture)downloadHandler).texture = Texture2D.FromPng(downloadHandler.data);
-                result = ((DownloadHandlerTexture)downloadHandler).texture != null ? Result.Success : Result.DataProcessingError;
+                textureHandler.data = uri.IsFile ? File.ReadAllBytes(uri.LocalPath) : http.GetByteArrayAsync(uri).GetAwaiter().GetResult();
+                textureHandler.texture = Texture2D.FromPng(textureHandler.data);
+                result = textureHandler.texture != null ? Result.Success : Result.DataProcessingError;
             }
             catch (HttpRequestException ex) when (ex.StatusCode != null)
             {
