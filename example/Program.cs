@@ -92,6 +92,19 @@ namespace Example
             }
         }
 
+        /// <summary>
+        /// Clicks the active uGUI button of that name, as the player would.
+        /// </summary>
+        public static void PressButton(string name) =>
+            UnityEngine.Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(b => b.name == name).onClick.Invoke();
+
+        /// <summary>
+        /// The mannequin's filled slots as "slot=item" pairs, such as "0=Helmet 1=Vest".
+        /// </summary>
+        public static string Outfit(Mannequin mannequin) => string.Join(" ", Enumerable.Range(0, 10)
+            .Where(slot => mannequin.GetItemInSlot(slot).IsValidItem)
+            .Select(slot => slot + "=" + mannequin.GetItemData(mannequin.GetItemInSlot(slot).ItemIndex).name));
+
         private static Sprite BlankSprite() => Sprite.Create(new Texture2D(64, 64), new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
 
         public static void Main()
@@ -125,7 +138,7 @@ namespace Example
                             GameHost.Frame();
                             break;
                         case "button":
-                            UnityEngine.Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(b => b.name == argument).onClick.Invoke();
+                            PressButton(argument);
                             GameHost.Frame();
                             break;
                         case "wait":
@@ -162,9 +175,7 @@ namespace Example
             foreach (var furniture in UnityEngine.Object.FindObjectsByType<Furniture>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 var mannequin = furniture.GetComponent<Mannequin>();
-                string items = mannequin == null ? "" : $" pose {mannequin.PoseIndex}, items:" + string.Concat(Enumerable.Range(0, 10)
-                    .Where(slot => mannequin.GetItemInSlot(slot).IsValidItem)
-                    .Select(slot => $" {slot}={mannequin.GetItemData(mannequin.GetItemInSlot(slot).ItemIndex).name}"));
+                string items = mannequin == null ? "" : $" pose {mannequin.PoseIndex}, items: {Outfit(mannequin)}";
                 Console.WriteLine($"  {(mannequin == null ? "Furniture" : "Mannequin")} {furniture.name} at {furniture.transform.position} rot {furniture.transform.rotation}{items}");
             }
             foreach (var item in UnityEngine.Object.FindObjectsByType<ItemInstance>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))

@@ -7,7 +7,6 @@ using DiscordInviteMod;
 using Example;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 public class DiscordInviteTests
@@ -88,7 +87,7 @@ public class DiscordInviteTests
         Play.Start();
         Assert.True(Shown);
 
-        Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(b => b.name == "Settings").onClick.Invoke();
+        ExampleHost.PressButton("Settings");
         GameHost.Wait(0.6f);
         Assert.False(Shown);
 

@@ -27,7 +27,7 @@ public class FurniturePresetsTests
             Directory.CreateDirectory(PresetFolder);
             File.WriteAllText(PresetFile("Test"), preset);
         }
-        Object.FindObjectsByType<Button>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(b => b.name == "Host").onClick.Invoke();
+        ExampleHost.PressButton("Host");
         GameHost.Frame();
         return Object.FindFirstObjectByType<PlayerNetworking>();
     }
@@ -42,10 +42,6 @@ public class FurniturePresetsTests
         Object.FindObjectsByType<Furniture>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).First(f => f.name == name);
 
     private static Mannequin[] Mannequins => Object.FindObjectsByType<Mannequin>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-
-    private static string Items(Mannequin mannequin) => string.Join(" ", Enumerable.Range(0, 10)
-        .Where(slot => mannequin.GetItemInSlot(slot).IsValidItem)
-        .Select(slot => slot + "=" + mannequin.GetItemData(mannequin.GetItemInSlot(slot).ItemIndex).name));
 
     [Fact]
     public void StartBindsTheKeyAndTheSpawnPatchGivesTheHostPlayerTheMenu()
@@ -166,8 +162,8 @@ public class FurniturePresetsTests
         Assert.Equal(new Quaternion(0f, 1f, 0f, 0f), Named("Chair(Clone)").transform.rotation);
         Assert.Equal(new Vector3(0f, 0f, 9f), Mannequins[0].transform.position);
         Assert.Equal(3, Mannequins[0].PoseIndex);
-        Assert.Equal("0=Gloves 1=Boots 3=Helmet", Items(Mannequins[0]));
-        Assert.Equal("", Items(Mannequins[1]));
+        Assert.Equal("0=Gloves 1=Boots 3=Helmet", ExampleHost.Outfit(Mannequins[0]));
+        Assert.Equal("", ExampleHost.Outfit(Mannequins[1]));
         var loose = Object.FindObjectsByType<ItemInstance>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         Assert.Equal("Vest", Assert.Single(loose).name);
         Assert.Equal(new Vector3(0f, 1.5f, 9f), loose[0].transform.position);

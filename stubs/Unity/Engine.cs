@@ -224,7 +224,7 @@ namespace UnityEngine
 
     public class AsyncOperation
     {
-        public virtual bool isDone => true;
+        public bool isDone => true;
     }
 
     /// <summary>
