@@ -180,6 +180,20 @@ public class FurniturePresetsTests
         Assert.Equal(new Vector3(7f, 0f, 0f), Named("Table").transform.position);
     }
 
+    [Fact]
+    public void LoadTakesNoFurnitureWhoseNameOnlyContainsTheSavedOne()
+    {
+        HostWithPreset("[FURNITURE]\nIDName=Table\nPos=7,0,0\n[FURNITURE]\nIDName=TableLarge\nPos=9,0,0\n");
+        Object.Destroy(Named("Table").gameObject);
+        ExampleHost.AddFurniture("TableLarge", "TableLarge", new Vector3(3f, 0f, 6f));
+        ExampleHost.AddFurniture("Table", "Table", new Vector3(3f, 0f, 2f));
+
+        Play.Click("LOAD");
+
+        Assert.Equal(new Vector3(7f, 0f, 0f), Named("Table").transform.position);
+        Assert.Equal(new Vector3(9f, 0f, 0f), Named("TableLarge").transform.position);
+    }
+
     [Theory]
     [InlineData("Pose=up")]
     [InlineData("Item=head,Helmet")]

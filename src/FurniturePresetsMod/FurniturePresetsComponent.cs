@@ -461,17 +461,17 @@ namespace FurniturePresetsMod
                 foreach (var savedFurn in data.furniture)
                 {
                     // Takes the first candidate that passes any of three tests: its data name
-                    // equals the saved idName or its object name contains it; its data name equals
-                    // the saved dataName; or its object name contains the saved objName. Each test
+                    // or its object name equals the saved idName; its data name equals the saved
+                    // dataName; or its object name equals the saved objName. Each test
                     // first requires a non-empty saved name, so empty names never match.
                     var match = allFurniture.FirstOrDefault(f =>
                     {
                         string fDataName = f.FurnitureData != null && f.FurnitureData.name != null ? f.FurnitureData.name : "";
                         string currentObjName = f.gameObject.name.Replace("(Clone)", "").Trim();
                         
-                        return (!string.IsNullOrEmpty(savedFurn.idName) && (fDataName == savedFurn.idName || currentObjName.Contains(savedFurn.idName))) ||
+                        return (!string.IsNullOrEmpty(savedFurn.idName) && (fDataName == savedFurn.idName || currentObjName == savedFurn.idName)) ||
                                (!string.IsNullOrEmpty(savedFurn.dataName) && fDataName == savedFurn.dataName) ||
-                               (!string.IsNullOrEmpty(savedFurn.objName) && currentObjName.Contains(savedFurn.objName));
+                               (!string.IsNullOrEmpty(savedFurn.objName) && currentObjName == savedFurn.objName);
                     });
 
                     if (match != null)
