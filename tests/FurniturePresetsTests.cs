@@ -32,7 +32,7 @@ public class FurniturePresetsTests
         return Object.FindFirstObjectByType<PlayerNetworking>();
     }
 
-    private static void HostWithPreset(string preset)
+    private static void HostAndOpenMenu(string preset = null)
     {
         Host(preset);
         Play.Key(KeyCode.K);
@@ -84,7 +84,7 @@ public class FurniturePresetsTests
     [Fact]
     public void LoadIsBlockedOutsideTheBaseAndDuringARaid()
     {
-        HostWithPreset("");
+        HostAndOpenMenu("");
         Assert.True(Play.Drawn("LOAD").Enabled);
 
         GameProgressionManager.Instance.CurrentGameState = GameProgressionManager.GameState.InRaid;
@@ -104,8 +104,7 @@ public class FurniturePresetsTests
     [Fact]
     public void KeyButtonRebindsTheMenuKeyToTheNextPress()
     {
-        Host();
-        Play.Key(KeyCode.K);
+        HostAndOpenMenu();
 
         Play.Click("Key: [K]");
         Assert.NotNull(Play.Drawn("Press Key..."));
@@ -120,8 +119,7 @@ public class FurniturePresetsTests
     [Fact]
     public void SaveWritesFurnitureAndMannequinsButNotBlacklistedOnes()
     {
-        Host();
-        Play.Key(KeyCode.K);
+        HostAndOpenMenu();
         Play.Click("SAVE");
 
         Assert.Equal(
@@ -138,8 +136,7 @@ public class FurniturePresetsTests
     [Fact]
     public void SaveWithAnEmptyNameDoesNothing()
     {
-        Host();
-        Play.Key(KeyCode.K);
+        HostAndOpenMenu();
         Play.Click("MyBaseSetup");
         for (int i = 0; i < "MyBaseSetup".Length; i++) Play.Key(KeyCode.Backspace);
 
@@ -152,7 +149,7 @@ public class FurniturePresetsTests
     [Fact]
     public void LoadMovesFurnitureAndRedressesMannequinsFromPoolFloorAndSpares()
     {
-        HostWithPreset("[FURNITURE]\nIDName=Chair\nPos=10,0,10\nRot=0,1,0,0\n" +
+        HostAndOpenMenu("[FURNITURE]\nIDName=Chair\nPos=10,0,10\nRot=0,1,0,0\n" +
             "[MANNEQUIN]\nPos=0,0,9\nRot=0,0,0,1\nPose=3\nItem=0,Gloves\nItem=1,Boots\nItem=3,Helmet\nItem=4,Crown\n");
 
         Play.Click("LOAD");
@@ -172,7 +169,7 @@ public class FurniturePresetsTests
     [Fact]
     public void LoadMovesEachSceneFurnitureAtMostOnce()
     {
-        HostWithPreset("[FURNITURE]\nIDName=Table\nPos=7,0,0\n[FURNITURE]\nIDName=Table\nPos=8,0,0\n");
+        HostAndOpenMenu("[FURNITURE]\nIDName=Table\nPos=7,0,0\n[FURNITURE]\nIDName=Table\nPos=8,0,0\n");
 
         Play.Click("LOAD");
 
@@ -183,7 +180,7 @@ public class FurniturePresetsTests
     [Fact]
     public void LoadTakesNoFurnitureWhoseNameOnlyContainsTheSavedOne()
     {
-        HostWithPreset("[FURNITURE]\nIDName=Table\nPos=7,0,0\n[FURNITURE]\nIDName=TableLarge\nPos=9,0,0\n");
+        HostAndOpenMenu("[FURNITURE]\nIDName=Table\nPos=7,0,0\n[FURNITURE]\nIDName=TableLarge\nPos=9,0,0\n");
         Object.Destroy(Named("Table").gameObject);
         ExampleHost.AddFurniture("TableLarge", "TableLarge", new Vector3(3f, 0f, 6f));
         ExampleHost.AddFurniture("Table", "Table", new Vector3(3f, 0f, 2f));
@@ -199,7 +196,7 @@ public class FurniturePresetsTests
     [InlineData("Item=head,Helmet")]
     public void LoadWithABadNumberMovesNothing(string badLine)
     {
-        HostWithPreset("[FURNITURE]\nIDName=Table\nPos=7,0,0\n[MANNEQUIN]\nPos=0,0,9\n" + badLine + "\n");
+        HostAndOpenMenu("[FURNITURE]\nIDName=Table\nPos=7,0,0\n[MANNEQUIN]\nPos=0,0,9\n" + badLine + "\n");
 
         Play.Click("LOAD");
 
@@ -211,7 +208,7 @@ public class FurniturePresetsTests
     [Fact]
     public void DeleteRemovesThePresetFileAndItsRow()
     {
-        HostWithPreset("");
+        HostAndOpenMenu("");
 
         Play.Click("X");
 
@@ -222,8 +219,7 @@ public class FurniturePresetsTests
     [Fact]
     public void MenuUsesTheGameArtWhenFoundAndPlainBoxesOtherwise()
     {
-        Host();
-        Play.Key(KeyCode.K);
+        HostAndOpenMenu();
         var panel = Object.FindObjectsByType<Image>(FindObjectsInactive.Include, FindObjectsSortMode.None).First(i => i.name == "Image");
         Assert.Same(panel.sprite.texture, GameHost.Drawn[0].Texture);
         Assert.Equal(new Rect(660f, 230f, 600f, 620f), GameHost.Drawn[0].Rect);
