@@ -135,10 +135,10 @@ namespace DiscordInviteMod
                 
                 if (mainButtonsObj == null)
                 {
-                    GameObject temp = GameObject.Find("Buttons");
-                    if (temp != null && temp.transform.parent != null && temp.transform.parent.name == "Button parent")
+                    GameObject buttonsObj = GameObject.Find("Buttons");
+                    if (buttonsObj != null && buttonsObj.transform.parent != null && buttonsObj.transform.parent.name == "Button parent")
                     {
-                        mainButtonsObj = temp;
+                        mainButtonsObj = buttonsObj;
                     }
                 }
 
