@@ -215,8 +215,7 @@ namespace DiscordInviteMod
                 // OnGUI draws the text fallback instead.
                 if (uwr.result == UnityWebRequest.Result.Success)
                 {
-                    Texture2D tex = DownloadHandlerTexture.GetContent(uwr);
-                    onLoaded?.Invoke(tex);
+                    onLoaded?.Invoke(DownloadHandlerTexture.GetContent(uwr));
 
                     try
                     {
