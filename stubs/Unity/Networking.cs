@@ -18,7 +18,6 @@ namespace UnityEngine.Networking
 
         public string url { get; }
         public Result result { get; private set; }
-        public string error { get; private set; }
         private readonly DownloadHandlerTexture textureHandler = new DownloadHandlerTexture();
 
         public DownloadHandler downloadHandler => textureHandler;
@@ -34,14 +33,8 @@ namespace UnityEngine.Networking
                 textureHandler.texture = Texture2D.FromPng(textureHandler.data);
                 result = textureHandler.texture != null ? Result.Success : Result.DataProcessingError;
             }
-            catch (HttpRequestException ex) when (ex.StatusCode != null)
+            catch (Exception)
             {
-                error = ex.Message;
-                result = Result.ProtocolError;
-            }
-            catch (Exception ex)
-            {
-                error = ex.Message;
                 result = Result.ConnectionError;
             }
             return new UnityWebRequestAsyncOperation();
